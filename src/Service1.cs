@@ -365,8 +365,8 @@ namespace QUANERIX
                                     continue;
                                 }
 
-                                success = mailBoxImap[imapMailCount].Connect(dt.Rows[j]["IncomingMailServer"].ToString());
                                 mailBoxImap[imapMailCount].Port = obj.StringToInt(dt.Rows[j]["Incoming_Port"].ToString());
+                                success = mailBoxImap[imapMailCount].Connect(dt.Rows[j]["IncomingMailServer"].ToString());
                                 success = mailBoxImap[imapMailCount].Login(dt.Rows[j]["User_Name"].ToString(), dt.Rows[j]["Password"].ToString());
 
                                 obj.traceWithTime(dt.Rows[j]["IncomingMailServer"].ToString() + ":" + success + "," + dt.Rows[j]["Incoming_Port"].ToString() + ":" + success.ToString(), "IMap_Inbox");
@@ -676,7 +676,7 @@ namespace QUANERIX
                                                                         if (disableReply.Contains(email_feedback_form.ToLower()) == false
                                                                         && disableReply_Domain.Contains(email_feedback_form.ToLower().Split('@')[1]) == false && !string.IsNullOrEmpty(emailBody))
                                                                         {
-                                                                            obj.saveReplyEmail(ticketId, tran_Ticket_Id, "Auto Reply Email", dt.Rows[j]["send_account_id"].ToString(), obj.FilterEmailAddress(dt.Rows[j]["Email_Id"].ToString()), mailEmailMessage.FromAddress + (string.IsNullOrEmpty(ccAdd) ? "" : "," + ccAdd), toFinal, emailBody, "NEW", statusId, "0", queueId_cust, "0", obj.GETccBcc(mailEmailMessage, "CC"), obj.GETccBcc(mailEmailMessage, "BCC"), "", "");
+                                                                            obj.saveReplyEmail(ticketId, tran_Ticket_Id, "Auto Reply Email", dt.Rows[j]["send_account_id"].ToString(), obj.FilterEmailAddress(dt.Rows[j]["Email_Id"].ToString()), mailEmailMessage.FromAddress + (string.IsNullOrEmpty(ccAdd) ? "" : "," + ccAdd), email_subject, emailBody, "NEW", statusId, "0", queueId_cust, "0", obj.GETccBcc(mailEmailMessage, "CC"), obj.GETccBcc(mailEmailMessage, "BCC"), "", "");
                                                                         }
                                                                     }
                                                                     else if (disableReply.Contains(mailEmailMessage.FromAddress.ToLower()) == false && disableReply_Domain.Contains(mailEmailMessage.FromAddress.ToLower().Split('@')[1]) == false)
@@ -685,7 +685,7 @@ namespace QUANERIX
                                                                         obj.traceWithTime("Auto Reply condition :- " + IsQueueReply.ToString() + " disableReply :- " + disableReply + " disableReply_Domain :-" + disableReply_Domain, "AutoReplay");
                                                                         if (!string.IsNullOrEmpty(emailBody))
                                                                         {
-                                                                            obj.saveReplyEmail(ticketId, tran_Ticket_Id, "Auto Reply Email", dt.Rows[j]["send_account_id"].ToString(), obj.FilterEmailAddress(dt.Rows[j]["Email_Id"].ToString()), mailEmailMessage.FromAddress + (string.IsNullOrEmpty(ccAdd)?"":","+ ccAdd), toFinal, emailBody, "NEW", statusId, "0", queueId_cust, "0", obj.GETccBcc(mailEmailMessage, "CC"), obj.GETccBcc(mailEmailMessage, "BCC"),"","");
+                                                                            obj.saveReplyEmail(ticketId, tran_Ticket_Id, "Auto Reply Email", dt.Rows[j]["send_account_id"].ToString(), obj.FilterEmailAddress(dt.Rows[j]["Email_Id"].ToString()), mailEmailMessage.FromAddress + (string.IsNullOrEmpty(ccAdd)?"":","+ ccAdd), email_subject, emailBody, "NEW", statusId, "0", queueId_cust, "0", obj.GETccBcc(mailEmailMessage, "CC"), obj.GETccBcc(mailEmailMessage, "BCC"),"","");
                                                                         }
 
                                                                     }
