@@ -90,10 +90,10 @@ namespace QUANERIX.Tests
             service.sendEmail();
             service.sendEmail();
 
-            DataRowAssert("ERROR", 2, Row("SELECT Email_Status,No_Of_Try FROM Conversation_Master WHERE Conversation_Id=2"));
+            AssertStatusAndTries("ERROR", 2, Row("SELECT Email_Status,No_Of_Try FROM Conversation_Master WHERE Conversation_Id=2"));
         }
 
-        static void DataRowAssert(string status, int tries, System.Data.DataRow row)
+        static void AssertStatusAndTries(string status, int tries, System.Data.DataRow row)
         {
             Assert.Equal(status, row[0]);
             Assert.Equal(tries, Convert.ToInt32(row[1]));
@@ -123,8 +123,8 @@ namespace QUANERIX.Tests
             http.Stop();
             Assert.Equal("+15550100", request.Result.QueryString["to"]);
             Assert.Equal("TKT000001 waits & waits", request.Result.QueryString["text"]);
-            DataRowAssert("SEND", 1, Row("SELECT SMS_Status,No_Of_Try FROM Conversation_Master WHERE Conversation_Id=1"));
-            DataRowAssert("Invalid Phone No", 1, Row("SELECT SMS_Status,No_Of_Try FROM Conversation_Master WHERE Conversation_Id=2"));
+            AssertStatusAndTries("SEND", 1, Row("SELECT SMS_Status,No_Of_Try FROM Conversation_Master WHERE Conversation_Id=1"));
+            AssertStatusAndTries("Invalid Phone No", 1, Row("SELECT SMS_Status,No_Of_Try FROM Conversation_Master WHERE Conversation_Id=2"));
         }
     }
 }
