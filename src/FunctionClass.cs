@@ -109,7 +109,7 @@ namespace QUANERIX
 
         public string GenerateFilename()
         {
-            return DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + Guid.NewGuid().ToString("N");
+            return GenerateGuid(DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_");
         }
 
         public string RemoveInvalidChars(string value)
@@ -237,10 +237,11 @@ namespace QUANERIX
             string templateSubject = "";
             string templateBody = "";
             DataTable dt = GetData("SELECT TOP 1 subject,body FROM Queue_Template_Master WITH(NOLOCK) WHERE queue_id=" + queueId + " AND template_type='" + templateType + "'");
+            Func<string, string> fill = template => ReplaceTemplateContent(template, ticketId, phoneNo, status, priority, body, subject, userName, queueName, assignedTo, customerName, from, to, cc, happyCode, date, dueDate, remarks);
             if (dt.Rows.Count > 0)
             {
-                templateSubject = ReplaceTemplateContent(dt.Rows[0]["subject"].ToString(), ticketId, phoneNo, status, priority, body, subject, userName, queueName, assignedTo, customerName, from, to, cc, happyCode, date, dueDate, remarks);
-                templateBody = ReplaceTemplateContent(dt.Rows[0]["body"].ToString(), ticketId, phoneNo, status, priority, body, subject, userName, queueName, assignedTo, customerName, from, to, cc, happyCode, date, dueDate, remarks);
+                templateSubject = fill(dt.Rows[0]["subject"].ToString());
+                templateBody = fill(dt.Rows[0]["body"].ToString());
             }
             return Tuple.Create(to, templateBody, phoneNo, from, templateSubject, cc);
         }
