@@ -192,7 +192,7 @@ namespace QUANERIX
                 + Text(email.GetHeaderField("Message-ID")) + ",'" + rawContent + "',GETDATE()," + statusId + "," + priority + ",'none',0); SELECT SCOPE_IDENTITY()"));
         }
 
-        // the ticket whose Ticket_Id the subject carries: ticketId its ticket_unique_id, ticketIdType its Ticket_Id ("" when none)
+        // subject comes with its quotes doubled; the ticket whose Ticket_Id it carries: ticketId its ticket_unique_id, ticketIdType its Ticket_Id ("" when none)
         public void retriveTicketId(string subject, out string ticketId, out string ticketIdType)
         {
             DataTable dt = GetData("SELECT TOP 1 ticket_unique_id,Ticket_Id FROM Ticket_Master WITH(NOLOCK) WHERE Ticket_Id IS NOT NULL AND N'" + subject + "' LIKE '%' + Ticket_Id + '%'");
@@ -350,6 +350,7 @@ namespace QUANERIX
                 email.AddMultipleCC(cc);
                 email.Subject = subject;
                 email.SetHtmlBody(body);
+                Directory.CreateDirectory(Path.Combine(sEmailFolder, dateFolder));
                 email.SaveXml(Path.Combine(sEmailFolder, dateFolder, fileName + ".xml"));
             }
             catch (Exception ex)

@@ -124,6 +124,11 @@ namespace QUANERIX
         {
             try
             {
+                tmrExecutor.Stop();
+                tmrExecutor_outbox.Stop();
+                tmrExecutor_sms.Stop();
+                tmrExecutor_escalation.Stop();
+                tmrExecutor_AutoAssign.Stop();
                 using (FunctionClass obj = new FunctionClass())
                 {
                     obj.traceWithTime("stop service !", "log");
@@ -536,7 +541,7 @@ namespace QUANERIX
                                                         if (serverType == "pop3")
                                                         {
                                                             obj.traceWithTime("true", "Inbox");
-                                                            obj.deleteEmailFromMailBox(mailBoxMailman[pop3MailCount], i_imap - i_pop3 + 1);
+                                                            obj.deleteEmailFromMailBox(mailBoxMailman[pop3MailCount], allUidlArray.Find(uidl, 0) + 1);
                                                             obj.traceWithTime("Trace message :" + mailEmailMessage.Subject.ToLower() + " From:" + mailEmailMessage.FromAddress.ToString(), "Inbox");
                                                         }
                                                         else
@@ -661,7 +666,7 @@ namespace QUANERIX
                                                                     }
                                                                     string happycode = obj.ExecuteScalarString("SELECT TOP 1 Happy_Code FROM ticket_master WHERE ticket_unique_id=" + ticketId + " ");
                                                                     Tuple<string, string, string, string, string, string> getReturnInfo = obj.GetTemplateAndReplaceContent(dt.Rows[j]["queue_id"].ToString(),
-                                                                        "OPEN", tran_Ticket_Id, "", "", "", mailEmailMessage.Body, mailEmailMessage.Subject.Replace("'", "''"), "", "", "", "", mailEmailMessage.FromAddress, obj.GetMultipleEmail(mailEmailMessage, "", "TO"), obj.GetMultipleEmail(mailEmailMessage, "", "CC"), happycode, "","","");
+                                                                        "OPEN", tran_Ticket_Id, "", "", "", mailEmailMessage.Body, mailEmailMessage.Subject, "", "", "", "", mailEmailMessage.FromAddress, obj.GetMultipleEmail(mailEmailMessage, "", "TO"), obj.GetMultipleEmail(mailEmailMessage, "", "CC"), happycode, "","","");
                                                                     string toFinal = getReturnInfo.Item1;
                                                                     string emailBody = getReturnInfo.Item2;
                                                                     string phone_no_result = getReturnInfo.Item3;
@@ -717,7 +722,7 @@ namespace QUANERIX
                                                     if (serverType == "pop3")
                                                     {
                                                         obj.traceWithTime("true", "Inbox");
-                                                        obj.deleteEmailFromMailBox(mailBoxMailman[pop3MailCount], i_imap - i_pop3 + 1);
+                                                        obj.deleteEmailFromMailBox(mailBoxMailman[pop3MailCount], allUidlArray.Find(uidl, 0) + 1);
                                                         obj.traceWithTime("delete mail", "Inbox");
                                                         obj.traceWithTime("Trace message :" + mailEmailMessage.Subject.ToLower() + " From:" + mailEmailMessage.FromAddress.ToString(), "Inbox");
                                                     }
@@ -1065,6 +1070,7 @@ namespace QUANERIX
                     if (!Internet.CheckConnection.IsConnectedToInternet())
                     {
                         obj.traceWithTime("No internet connection found!!", "OutboxSMS");
+                        return;
                     }
 
                 }

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Timers;
 using Xunit;
 
 namespace QUANERIX.Tests
@@ -15,6 +18,8 @@ namespace QUANERIX.Tests
 
             service.Stop();
             Assert.Contains("stop service !", Trace("log"));
+            Assert.All(typeof(Service1).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(field => field.FieldType == typeof(Timer)),
+                field => Assert.False(((Timer)field.GetValue(service)).Enabled, field.Name + " still runs after stop"));
         }
     }
 }

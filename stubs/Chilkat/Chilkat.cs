@@ -1,7 +1,8 @@
 // STAND-IN FOR THE CHILKAT MAIL LIBRARY, which no registry serves. Not part of QUANERIX itself.
 // Only the members that QUANERIX calls, doing the real work through MailKit and MimeKit: real
 // POP3, IMAP and SMTP sessions and real MIME. Connections are plain unless SSL is asked for.
-// Paths may be written as on Windows, with '\'; files are saved into real folders, made as needed.
+// Paths may be written as on Windows, with '\'; files are saved into real folders. Attachments
+// make their folder as needed; SaveXml, like Chilkat's, needs the folder that the program made.
 // Licence: UnlockComponent is Chilkat's licence and trial check, and this stand-in accepts no
 // unlock code: it refuses, and every session call fails, unless a test's own call has set
 // LicensedComponent.UnlockedByTest. Nothing in QUANERIX, its App.config or its start sets it.
@@ -70,6 +71,13 @@ namespace Chilkat
             path = Of(path);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             return path;
+        }
+
+        // the path of a file to write into a folder that the program made: under Mono a folder made
+        // as "A\B" is named just so, and the real folder A/B is made for it
+        internal static string ToWriteInMadeFolder(string path)
+        {
+            return Directory.Exists(path.Substring(0, Math.Max(0, path.LastIndexOfAny(new[] { '\\', '/' })))) ? ToWrite(path) : Of(path);
         }
     }
 
@@ -422,7 +430,7 @@ namespace Chilkat
                 using (MemoryStream mime = new MemoryStream())
                 {
                     Message.WriteTo(mime);
-                    new XElement("email", new XElement("mime", Convert.ToBase64String(mime.ToArray()))).Save(LocalPath.ToWrite(path));
+                    new XElement("email", new XElement("mime", Convert.ToBase64String(mime.ToArray()))).Save(LocalPath.ToWriteInMadeFolder(path));
                 }
                 return true;
             }
@@ -464,6 +472,7 @@ namespace Chilkat
         public void Clear() { strings.Clear(); }
         public string GetString(int index) { return index >= 0 && index < strings.Count ? strings[index] : null; }
         public bool Contains(string str) { return strings.Contains(str); }
+        public int Find(string str, int firstIndex) { return strings.IndexOf(str, firstIndex); }
 
         // One string a line.
         public bool LoadFromFile(string path)
