@@ -296,7 +296,6 @@ namespace QUANERIX
                 string statusId = "";
                 string custom_email_content = "";
                 string queueId_cust = "";
-                string sendaccountid_p = "";
                 string X_priority = "";
                 statusId = obj.ExecuteScalarString("SELECT Status_Id FROM Status_Master WITH(NOLOCK) WHERE Status = 'Open' ");
 
@@ -473,7 +472,6 @@ namespace QUANERIX
                                 {
                                     custom_email_content = "";
                                     Chilkat.Email mailEmailMessage;
-                                    string matchSubject = "";
                                     string uidl = mails_read.GetString(i_imap - i_pop3);
                                     if (serverType == "pop3")
                                     {
